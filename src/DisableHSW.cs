@@ -86,6 +86,14 @@ namespace DisableHSW {
         }
 
         /// <summary>
+        /// Registers LoadFromSameFolder when the loader loads this plugin, before Patch needs Mono.Cecil.
+        /// </summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void RegisterLoadFromSameFolder() {
+            AppDomain.CurrentDomain.AssemblyResolve += LoadFromSameFolder;
+        }
+
+        /// <summary>
         /// Resolves a dependency from this plugin's folder and returns null when that file is
         /// absent, so other resolvers can try.
         /// </summary>
