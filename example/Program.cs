@@ -18,8 +18,8 @@ var patched = new byte[(int)patchArgs[4]];
 Marshal.Copy(newAssemblyData, patched, 0, patched.Length);
 
 var provider = Assembly.Load(patched).GetType("Providers.LifecycleProvider");
+var update = provider.GetMethod("ProcessLifecycleLocationUpdate");
 var instance = Activator.CreateInstance(provider);
 // null takes the early return.
-foreach (var location in new[] { null, "home", "work" })
-    provider.GetMethod("ProcessLifecycleLocationUpdate").Invoke(instance, new object[] { location });
+foreach (var location in new[] { null, "home", "work" }) update.Invoke(instance, new object[] { location });
 Console.WriteLine("IsHSWDismissed: " + provider.GetProperty("IsHSWDismissed").GetValue(instance));
