@@ -50,8 +50,6 @@ namespace DisableHSW {
                 // fall through into the inserted block.
                 var ProcessLifecycleLocationUpdate_end = ProcessLifecycleLocationUpdate.Body.Instructions.Last();
 
-                // by overwriting last ret statement & adding ret at the end
-                ProcessLifecycleLocationUpdate_end.OpCode = OpCodes.Nop;
                 var get_IsHSWDismissed = LifecycleProvider.Methods.First(meth => meth.Name == "get_IsHSWDismissed");
                 var set_IsHSWDismissed = LifecycleProvider.Methods.First(meth => meth.Name == "set_IsHSWDismissed");
 
@@ -59,6 +57,9 @@ namespace DisableHSW {
                 var IConfirmCtor = IConfirm.Methods.First(meth => meth.Name == ".ctor");
                 var IConfirm_Run = IConfirm.Methods.First(meth => meth.Name == "Run");
                 var il = ProcessLifecycleLocationUpdate.Body.GetILProcessor();
+
+                // by overwriting last ret statement & adding ret at the end
+                ProcessLifecycleLocationUpdate_end.OpCode = OpCodes.Nop;
 
                 // This ret becomes the method's only exit and also the branch target that skips
                 // the prompt when it has already been dismissed.

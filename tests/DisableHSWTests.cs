@@ -1,7 +1,9 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using Mono.Cecil;
 using Xunit;
 
 namespace DisableHSW.Tests {
@@ -56,10 +58,22 @@ namespace DisableHSW.Tests {
         }
 
         [Fact]
-        public void AssemblyWithoutLifecycleProviderComesBackUnpatched() {
+        public void AssemblyMissingAPatchedTypeComesBackUnpatched() {
             var path = Assembly.GetExecutingAssembly().Location;
             var patched = Assembly.Load(PatchImage(path));
             Assert.Equal(Path.GetFileNameWithoutExtension(path), patched.GetName().Name);
+
+            // Without Confirm the update must still run as it was, not end in a nop.
+            var application = AssemblyDefinition.ReadAssembly(typeof(Providers.LifecycleProvider).Assembly.Location);
+            var promptActions = application.MainModule.GetType("Actions.PromptActions");
+            promptActions.NestedTypes.Remove(promptActions.NestedTypes.First(type => type.Name == "Confirm"));
+            var withoutConfirm = Path.GetTempFileName();
+            application.Write(withoutConfirm);
+            var provider = Assembly.Load(PatchImage(withoutConfirm)).GetType("Providers.LifecycleProvider");
+            var instance = Activator.CreateInstance(provider);
+            provider.GetMethod("ProcessLifecycleLocationUpdate").Invoke(instance, new object[] { "home" });
+            Assert.Equal("home", provider.GetField("Location").GetValue(instance));
+            Assert.False((bool)provider.GetProperty("IsHSWDismissed").GetValue(instance));
         }
     }
 }
