@@ -53,9 +53,9 @@ namespace DisableHSW {
                 var get_IsHSWDismissed = LifecycleProvider.Methods.First(meth => meth.Name == "get_IsHSWDismissed");
                 var set_IsHSWDismissed = LifecycleProvider.Methods.First(meth => meth.Name == "set_IsHSWDismissed");
 
-                var IConfirm = assembly.MainModule.GetType("Actions.PromptActions/Confirm");
-                var IConfirmCtor = IConfirm.Methods.First(meth => meth.Name == ".ctor");
-                var IConfirm_Run = IConfirm.Methods.First(meth => meth.Name == "Run");
+                var Confirm = assembly.MainModule.GetType("Actions.PromptActions/Confirm");
+                var ConfirmCtor = Confirm.Methods.First(meth => meth.Name == ".ctor");
+                var Confirm_Run = Confirm.Methods.First(meth => meth.Name == "Run");
                 var il = ProcessLifecycleLocationUpdate.Body.GetILProcessor();
 
                 // by overwriting last ret statement & adding ret at the end
@@ -79,8 +79,8 @@ namespace DisableHSW {
                 il.InsertBefore(ProcessLifecycleLocationUpdate_end, il.Create(OpCodes.Callvirt, ProcessLifecycleLocationUpdate_module.ImportReference(set_IsHSWDismissed)));
 
                 // Run consumes the new instance as its receiver, leaving the stack empty at ret.
-                il.InsertBefore(ProcessLifecycleLocationUpdate_end, il.Create(OpCodes.Newobj, ProcessLifecycleLocationUpdate_module.ImportReference(IConfirmCtor)));
-                il.InsertBefore(ProcessLifecycleLocationUpdate_end, il.Create(OpCodes.Callvirt, ProcessLifecycleLocationUpdate_module.ImportReference(IConfirm_Run)));
+                il.InsertBefore(ProcessLifecycleLocationUpdate_end, il.Create(OpCodes.Newobj, ProcessLifecycleLocationUpdate_module.ImportReference(ConfirmCtor)));
+                il.InsertBefore(ProcessLifecycleLocationUpdate_end, il.Create(OpCodes.Callvirt, ProcessLifecycleLocationUpdate_module.ImportReference(Confirm_Run)));
                 #endregion
             } catch {
             }
