@@ -102,8 +102,7 @@ namespace DisableHSW {
             var folderPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             var assemblyPath = Path.Combine(folderPath, new AssemblyName(args.Name).Name + ".dll");            
             if (!File.Exists(assemblyPath)) return null;
-            var assembly = Assembly.LoadFrom(assemblyPath);
-            return assembly;
+            return Assembly.LoadFrom(assemblyPath);
         }
     }
 }
